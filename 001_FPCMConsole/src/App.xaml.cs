@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FPCMConsole;
+
+public partial class App : Application
+{
+}

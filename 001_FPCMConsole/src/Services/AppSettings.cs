@@ -1,0 +1,55 @@
+using System.IO;
+using System.Text.Json;
+
+namespace FPCMConsole.Services;
+
+public sealed class AppSettings
+{
+    public string? LastPort { get; set; }
+    public bool ShowDetailedLog { get; set; } = true;
+
+    private static string PathFile =>
+        Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "WELRETEC",
+            "FPCMConsole",
+            "settings.json");
+
+    /// <summary>
+    /// Missing, unreadable or malformed files, and a JSON null, all fall back to defaults, so a bad
+    /// settings file never stops startup.
+    /// </summary>
+    public static AppSettings Load()
+    {
+        try
+        {
+            if (File.Exists(PathFile))
+            {
+                var json = File.ReadAllText(PathFile);
+                return JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
+            }
+        }
+        catch
+        {
+            // ignore
+        }
+
+        return new AppSettings();
+    }
+
+    public void Save()
+    {
+        try
+        {
+            // Creates the folder on first save. Write errors are dropped, so a failed save goes
+            // unreported.
+            Directory.CreateDirectory(Path.GetDirectoryName(PathFile)!);
+            File.WriteAllText(PathFile,
+                JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch
+        {
+            // ignore
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace FPCMConsole.Views;
+
+public partial class OverviewView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; this constructor adds no behaviour.
+    /// </summary>
+    public OverviewView()
+    {
+        InitializeComponent();
+    }
+}
