@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using FPCMCore.Transport;
 
 namespace FPCMCore;
 

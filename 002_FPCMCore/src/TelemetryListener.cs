@@ -199,7 +199,7 @@ public sealed class TelemetryListener : IDisposable
         {
             float[]? at = null;
             // The "AT:" tail is parsed as a comma-separated float list; if any element is bad,
-            // RawAt is null while the other fields still parse.
+            // the adaptation table is null while the other fields still parse.
             int atIdx = line.IndexOf("AT:", StringComparison.OrdinalIgnoreCase);
             string body = line;
             if (atIdx >= 0)
@@ -265,7 +265,7 @@ public sealed class TelemetryListener : IDisposable
                 KpLive: f("Kp"),
                 KiLive: f("Ki"),
                 KdLive: f("Kd"),
-                RawAt: at);
+                AdaptTableRowMajor: at);
         }
         catch
         {
