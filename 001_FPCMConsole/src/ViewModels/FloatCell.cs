@@ -2,10 +2,7 @@ using System;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FPCMCore.Models;
-using FPCMCore.BLL;
 using FPCMConsole.Models;
-using FPCMConsole.Protocol;
 
 namespace FPCMConsole.ViewModels
 {

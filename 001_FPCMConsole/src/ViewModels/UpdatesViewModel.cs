@@ -35,9 +35,9 @@ partial void OnIsBusyChanged(bool value) => OnPropertyChanged(nameof(CanProgram)
 public void OnSessionChanged()
 {
 var s = _main.Connection.State;
-// Programming is possible only in the Application or IntegratedBootloader session states. Any
+// Programming is possible only in the Application or Bootloader session states. Any
 // other state clears IsConnected.
-IsConnected = s == ModuleSessionState.Application || s == ModuleSessionState.IntegratedBootloader;
+IsConnected = s == ModuleSessionState.Application || s == ModuleSessionState.Bootloader;
 OnPropertyChanged(nameof(CanProgram));
 }
 
@@ -383,7 +383,7 @@ if (summary != null)
 
 switch (result)
 {
-    case SettingsPreservation.RestoreResult.NotNeeded:
+    case SettingsPreservation.RestoreResult.NothingToDo:
         _main.Log.Detail("Settings unchanged by the update.");
         break;
 
@@ -392,7 +392,7 @@ switch (result)
         StatusDetail += " Your saved settings were restored.";
         break;
 
-    // Any result other than NotNeeded or Restored lands here.
+    // Any result other than NothingToDo or Restored lands here.
     default:
         _main.Log.Warn("Couldn’t restore your settings. Load the backup from the Tuning tab.");
         break;
