@@ -200,6 +200,10 @@ public static class FirmwareCapabilities
             Notes: "From source. Same cal set and defaults as 1.0.15.", FfAxisDefault: FfAxis115, FfDutyDefault: FfDuty115, DesPressDefault: DesPress115),
     };
 
-    /// <summary>Newer-firmware-only parameters.</summary>
-    public static IReadOnlyList<SettingsRequirement> SettingsRequirements { get; } = Array.Empty<SettingsRequirement>();
+    /// <summary>Newer-firmware-only parameters: P2MIN (from 1.0.15) counts while pump 2 is staged.</summary>
+    public static IReadOnlyList<SettingsRequirement> SettingsRequirements { get; } = new[]
+    {
+        new SettingsRequirement("the pump-2 low-pressure cutoff (P2MIN)", new FirmwareVersionInfo(1, 0, 15),
+            t => t.NumPumps >= 2 && ((int)Math.Round(t.StageEnable) & 1) != 0 && t.StageP2MinPct > 0),
+    };
 }

@@ -78,10 +78,12 @@ public class FlashGateTests
         Assert.Equal(FlashGate.Confirm, unknown.Gate);
         Assert.Contains("cannot be compared", unknown.Reasons[0]);
 
-        var needsP2Min = new[] { new SettingsRequirement("the pump-2 cutoff (P2MIN)", new FirmwareVersionInfo(1, 0, 15), t => t.StageP2MinPct > 0) };
-        var tune = DowngradePolicy.Evaluate("1.0.7", Package("1.0.9"), Console, new TuningProfile(), null, needsP2Min);
+        var staged = new TuningProfile { NumPumps = 2, StageEnable = 1, StageP2MinPct = 30 };
+        var tune = DowngradePolicy.Evaluate("1.0.7", Package("1.0.9"), Console, staged, null);
         Assert.Equal(FlashGate.Confirm, tune.Gate);
         Assert.Contains("P2MIN", tune.Reasons[0]);
-        Assert.Equal(FlashGate.Allow, DowngradePolicy.Evaluate("1.0.7", Package("1.0.9"), Console, new TuningProfile { StageP2MinPct = 0 }, null, needsP2Min).Gate);
+        staged.StageEnable = 2;
+        Assert.Equal(FlashGate.Allow, DowngradePolicy.Evaluate("1.0.7", Package("1.0.9"), Console, staged, null).Gate);
+        Assert.Equal(FlashGate.Allow, DowngradePolicy.Evaluate("1.0.7", Package("1.0.15"), Console, new TuningProfile(), null).Gate);
     }
 }
