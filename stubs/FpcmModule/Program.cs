@@ -6,6 +6,7 @@
 //          --fw-key <key file as FpkPackageBuilder.LoadKeyFile reads it>
 //          --device-key <USERROW Intel HEX as Provisioning writes it; default BootloaderSeedKey.Bytes>
 using System.Globalization;
+using System.Security.Cryptography;
 using System.Text;
 using FPCMCore;
 
@@ -27,7 +28,7 @@ module.Run();
 
 sealed class Module(string serial, FirmwareVersionInfo? firmware, byte[]? fwKey, byte[]? deviceKey)
 {
-    const int AppStart = 0x1800, MarkerAddr = 0x7F80, Page = 128;
+    const int AppStart = FpkPackageBuilder.AppStart, MarkerAddr = FpkPackageBuilder.MarkerAddr, Page = FirmwareCrypto.PageSize;
     static readonly string[] AppWrites = { "FAM:", "FW:", "FS", "DW:", "DS", "CW", "CS" };
 
     readonly object _out = new();
@@ -84,7 +85,7 @@ sealed class Module(string serial, FirmwareVersionInfo? firmware, byte[]? fwKey,
         {
             if (deviceKey is null) { Out("AUTH:NOKEY"); return; }
             if (DateTime.UtcNow < _lockedUntil) { Out("AUTH:LOCKED"); return; }
-            _authNonce = Random.Shared.GetItems(Enumerable.Range(0, 256).Select(b => (byte)b).ToArray(), 16);
+            _authNonce = RandomNumberGenerator.GetBytes(16);
             Out("NONCE:" + Convert.ToHexString(_authNonce));
         }
         else if (cmd.StartsWith("AUTH:"))
@@ -131,7 +132,7 @@ sealed class Module(string serial, FirmwareVersionInfo? firmware, byte[]? fwKey,
     /// <summary>Decrypts the stored pages and returns the version in a valid marker, else null.</summary>
     FirmwareVersionInfo? CheckImage()
     {
-        if (fwKey is null || !_pages.TryGetValue(MarkerAddr, out var stored)) return null;
+        if (fwKey is null || !_pages.ContainsKey(MarkerAddr)) return null;
         var plain = _pages.Select(p =>
         {
             var b = (byte[])p.Value.Clone();
@@ -184,7 +185,7 @@ sealed class Module(string serial, FirmwareVersionInfo? firmware, byte[]? fwKey,
             case "ID?": Out("FPCM:" + firmware); return;
             case "SERIAL?": Out("SERIAL:" + serial); return;
             case "NONCE2?":
-                _auth2Nonce = Random.Shared.GetItems(Enumerable.Range(0, 256).Select(b => (byte)b).ToArray(), 8);
+                _auth2Nonce = RandomNumberGenerator.GetBytes(8);
                 Out("NONCE2:" + Convert.ToHexString(_auth2Nonce));
                 return;
             case "F?":
