@@ -216,6 +216,10 @@ public partial class MainViewModel : ObservableObject
                 {
                     // continue
                 }
+
+                // Stale or port gone: close the link but keep the preferred port, so the branch
+                // below reconnects.
+                Connection.Disconnect(clearPreferred: false);
             }
 
             if (Connection.State == ModuleSessionState.Disconnected ||
