@@ -72,8 +72,11 @@ namespace FPCMConsole.ViewModels
             if (dlg.ShowDialog() != true) return;
             try
             {
-                // Replaces an existing file at the chosen path instead of throwing.
-                File.Copy(src, dlg.FileName, overwrite: true);
+                // The log writer keeps the file open for writing, so it is read with ReadWrite
+                // sharing; an existing file at the chosen path is replaced.
+                using (var from = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var to = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write))
+                    from.CopyTo(to);
                 _main.Log.Success("Support log saved — send that file to WELRETEC");
                 _main.Log.Detail("Exported support log → " + dlg.FileName);
             }
