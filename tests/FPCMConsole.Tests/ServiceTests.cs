@@ -80,6 +80,7 @@ public class ServiceTests
         var entry = Assert.Single(updates.History);
         Assert.Equal(Path.GetFileName(package), entry.VersionOrFile);
         Assert.True(entry.Success);
+        lock (_log.Entries) Assert.Single(_log.Entries, e => e == "DETAIL Update complete.");
 
         connection.Disconnect();
         await connection.ConnectAsync(module.PortPath);

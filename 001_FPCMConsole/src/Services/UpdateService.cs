@@ -33,8 +33,6 @@ public sealed class UpdateService : IUpdateService
                 return false;
             }
 
-            programmer.Log += m => _log.Detail(m);
-
             // The key callback ignores its argument and always returns the same key bytes.
             var ok = programmer.FlashFirmware(fpkPath, progress,
                 _ => BootloaderSeedKey.Bytes);
