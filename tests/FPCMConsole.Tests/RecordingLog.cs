@@ -15,6 +15,7 @@ public sealed class RecordingLog : IAppLog
     public void Success(string userMessage) => Add("OK", userMessage);
     public void Warn(string userMessage) => Add("WARN", userMessage);
     public void Error(string userMessage) => Add("ERR", userMessage);
+    public bool ShowDetailedLog { get; set; } = true;
     public void Detail(string technicalMessage) => Add("DETAIL", technicalMessage);
 
     private void Add(string level, string message)

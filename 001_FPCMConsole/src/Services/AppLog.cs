@@ -39,10 +39,11 @@ public void Info(string userMessage) => WriteUiAndFile("INFO", userMessage);
 public void Success(string userMessage) => WriteUiAndFile("OK", userMessage);
 public void Warn(string userMessage) => WriteUiAndFile("WARN", userMessage);
 public void Error(string userMessage) => WriteUiAndFile("ERR", userMessage);
+public bool ShowDetailedLog { get; set; } = true;
 public void Detail(string technicalMessage)
 {
-// Blank details are dropped.
-if (string.IsNullOrWhiteSpace(technicalMessage)) return;
+// Blank details are dropped, and all details while the detailed log is off.
+if (!ShowDetailedLog || string.IsNullOrWhiteSpace(technicalMessage)) return;
 WriteEncrypted("DETAIL", technicalMessage);
 }
 

@@ -22,9 +22,13 @@ public interface IAppLog
     void Error(string userMessage);
 
     /// <summary>
-    /// Technical-only detail, kept apart from the user messages.
+    /// Technical-only detail, kept apart from the user messages. Written only while
+    /// ShowDetailedLog is true.
     /// </summary>
     void Detail(string technicalMessage);
+
+    /// <summary>The "detailed log" setting: whether Detail writes anything.</summary>
+    bool ShowDetailedLog { get; set; }
 
     string LogDirectory { get; }
 

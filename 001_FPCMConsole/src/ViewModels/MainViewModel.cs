@@ -65,6 +65,7 @@ public partial class MainViewModel : ObservableObject
     {
         Log = new AppLog();
         Settings = AppSettings.Load();
+        Log.ShowDetailedLog = Settings.ShowDetailedLog;
         Connection = new ConnectionService(Log);
         Telemetry = new TelemetryService();
         TuningService = new TuningService(Log);

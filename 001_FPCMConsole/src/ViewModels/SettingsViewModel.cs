@@ -38,6 +38,7 @@ namespace FPCMConsole.ViewModels
         partial void OnShowDetailedLogChanged(bool value)
         {
             _main.Settings.ShowDetailedLog = value;
+            _main.Log.ShowDetailedLog = value;
             _main.Settings.Save();
         }
 
