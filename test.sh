@@ -9,4 +9,8 @@ fi
 mkdir -p stubs/modemlines/bin
 gcc -shared -fPIC -o stubs/modemlines/bin/libmodemlines.so stubs/modemlines/modemlines.c -ldl
 dotnet build FPCM.sln
+# The tests' local application data (installed-package records, backups, logs) goes to a
+# temporary folder, not the user's own.
+export XDG_DATA_HOME="$(mktemp -d)"
+trap 'rm -rf "$XDG_DATA_HOME"' EXIT
 LD_PRELOAD="$PWD/stubs/modemlines/bin/libmodemlines.so" dotnet test FPCM.sln --no-build
