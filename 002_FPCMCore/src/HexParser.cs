@@ -32,9 +32,9 @@ public static class HexParser {
         // Only type 0 data records count; with none there are no pages.
         if (!records.Any(r => r.RecordType == 0)) return [];
 
-        // Pages start at the lowest data address, not at a multiple of pageSize, e.g. data from
-        // 0x1810 gives pages at 0x1810, 0x1890.
-        int baseAddr = records.Where(r => r.RecordType == 0).Min(r => (int)r.Address);
+        // Pages start at the multiple of pageSize at or below the lowest data address, e.g. data
+        // from 0x1810 gives pages at 0x1800, 0x1880.
+        int baseAddr = records.Where(r => r.RecordType == 0).Min(r => (int)r.Address) / pageSize * pageSize;
         int versionBodyScanEnd = records.Where(r => r.RecordType == 0).Max(r => r.Address + r.Data.Length);
 
         byte[] flat = new byte[versionBodyScanEnd - baseAddr];

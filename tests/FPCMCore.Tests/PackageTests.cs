@@ -53,6 +53,20 @@ public class PackageTests : IDisposable
     }
 
     [Fact]
+    public void Build_PlacesDataThatStartsInsideAPageOnThatPage()
+    {
+        var hex = _files.Hex("mid.hex", FpkPackageBuilder.AppStart + 0x10, new byte[] { 0xAA });
+        FpkPackageBuilder.Build(hex, _files.Path("mid.fpk"), Key, new FpkMetadata { FirmwareVersion = "1.0.17" });
+
+        var image = FirmwareImage.Read(_files.Path("mid.fpk"));
+        var (addr, stored) = image.Pages[0];
+        Assert.Equal(FpkPackageBuilder.AppStart, addr);
+        var page = (byte[])stored.Clone();
+        FirmwareCrypto.XorPage(Key, image.FileNonce, addr, page);
+        Assert.Equal(0xAA, page[0x10]);
+    }
+
+    [Fact]
     public void LoadKeyFile_AcceptsRawOrHexAndRefusesOtherLengths()
     {
         File.WriteAllBytes(_files.Path("raw.key"), Key);
