@@ -48,7 +48,7 @@ public static class TuningPresets
                 throw new InvalidDataException($"Preset file must be a plain file name: {e.File}");
             // Each profile is parsed here rather than on selection, so one broken file fails the
             // whole load instead of leaving a partial menu.
-            presets.Add(new TuningPreset(e.Name, e.File, TuningProfile.Load(Path.Combine(folder, e.File))));
+            presets.Add(new TuningPreset(e.Name, e.File, TuningProfile.Load(Path.Combine(folder, e.File))) { Subtitle = e.Subtitle });
         }
         return presets;
     }
@@ -109,5 +109,5 @@ public static class TuningPresets
     /// catalog rather than failing.
     /// </summary>
     private sealed class Index { public List<Entry> Presets { get; set; } = new(); }
-    private sealed class Entry { public string Name { get; set; } = ""; public string File { get; set; } = ""; }
+    private sealed class Entry { public string Name { get; set; } = ""; public string File { get; set; } = ""; public string Subtitle { get; set; } = ""; }
 }
