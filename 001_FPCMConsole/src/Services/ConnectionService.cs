@@ -335,8 +335,8 @@ public sealed class ConnectionService : IConnectionService, IDisposable
             return false;
         }
 
-        Thread.Sleep(200);
-        ProbeAppIdentityQuiet();
+        await Task.Delay(200);
+        await Task.Run(ProbeAppIdentityQuiet);
         StayConnected = true;
         PreferredPort ??= PortName;
         ApplicationSinceUtc = DateTimeOffset.UtcNow;
