@@ -45,7 +45,7 @@ public partial class ChannelViewModel : ObservableObject
     /// </summary>
     public void ComputeStats(IReadOnlyList<LogSample> samples)
     {
-        if (samples.Count == 0) { Min = Max = Avg = 0; return; }
+        if (samples.Count == 0) { Min = Max = Avg = 0; OnPropertyChanged(nameof(StatsText)); return; }
 
         double min = double.MaxValue, max = double.MinValue, sum = 0;
         for (int i = 0; i < samples.Count; i++)
