@@ -195,7 +195,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            if (Connection.State == ModuleSessionState.Application && Connection.IsOpen)
+            if (Connection.State == ModuleSessionState.Application)
             {
                 try
                 {
