@@ -848,10 +848,12 @@ public partial class TuningViewModel : ObservableObject
                 {
                     for (var i = 0; i < ff.MapAxisPsi.Length; i++)
                     {
+                        // The adaptation cell is added first, so the axis handler finds it there
+                        // and adds no second one.
+                        AdaptCells.Add(MakeAdaptCell(i, 0f));
                         MapAxisCells.Add(new FloatCell { Index = i, Value = ff.MapAxisPsi[i] });
                         var duty = i < ff.Duty.Length ? ff.Duty[i] : 0f;
                         FfDutyCells.Add(MakeFfDutyCell(i, duty));
-                        AdaptCells.Add(MakeAdaptCell(i, 0f));
                     }
 
                     CaptureFfBaseline();
@@ -872,8 +874,11 @@ public partial class TuningViewModel : ObservableObject
                     PrimeHandoffPsi = cal.PrimeHandoffPsi;
                     ApplyFixedSensorGains();
                     // Setting the ratio base before the mode is inferred means a table that fits
-                    // no ratio still has a sensible base for later ratio switches.
+                    // no ratio still has a sensible base for later ratio switches. The formula is
+                    // held off meanwhile, so the table read from the module stays as it is.
+                    _applyingDesFormula = true;
                     DesOneToOneBasePsi = cal.BasePressPsi;
+                    _applyingDesFormula = false;
 
                     StageEnable = cal.IsStaged;
                     StartOnePump = cal.IsStartOnePump;
@@ -1457,9 +1462,10 @@ public partial class TuningViewModel : ObservableObject
             (DesRailMode.Ratio2, 2.0f)
         })
         {
-            // Fit base through point 0, then verify the rest of the table.
+            // Fit base through point 0, then verify the rest of the table. A base outside the
+            // ratio base's range would be clamped and move the table, so that ratio does not fit.
             var baseImplied = DesPressCells[0].Value - ratio * MapAxisCells[0].Value;
-            var ok = true;
+            var ok = baseImplied >= BasePressMin && baseImplied <= BasePressMax;
             for (var i = 0; i < n; i++)
             {
                 var expected = baseImplied + ratio * MapAxisCells[i].Value;
@@ -1480,6 +1486,9 @@ public partial class TuningViewModel : ObservableObject
             }
         }
 
+        // The table becomes the Custom draft first, so entering Custom keeps it instead of
+        // restoring an older draft over it.
+        CaptureCustomDesDraft();
         DesRailMode = DesRailMode.Custom;
     }
 
