@@ -44,7 +44,7 @@ public static class AppMarker
         uint crc = Crc32.Compute(image);
         uint crcInv = ~crc;
 
-        byte[] m = new byte[128];
+        byte[] m = new byte[FirmwareCrypto.PageSize];
         Array.Fill(m, (byte)0xFF);
 
         m[0] = 0x4D; m[1] = 0x4D; m[2] = 0x58; m[3] = 0x41;       // "MMXA"

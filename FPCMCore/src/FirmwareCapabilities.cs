@@ -134,7 +134,7 @@ public static class FirmwareCapabilities
             int pts = meta.FfPoints ?? modeled.FfPoints ?? -1;
             // Package keys and ranges replace the modeled list entirely; a package default wins,
             // else the modeled default for the same key (case-insensitive) is kept.
-            var merged = modeled with
+            return modeled with
             {
                 Settings = pslots.Select(x => new SettingSpec(x.Key, x.Min, x.Max, x.Default ?? modeled.Get(x.Key)?.Default)).ToArray(),
                 FfPoints = meta.FfPoints ?? modeled.FfPoints,
@@ -143,7 +143,6 @@ public static class FirmwareCapabilities
                 DesPressDefault = Overlay(meta.DesPressDefault, modeled.DesPressDefault, pts),
                 Notes = "From package metadata.",
             };
-            return merged;
         }
         return modeled;
     }

@@ -13,7 +13,7 @@ namespace FPCMCore;
 /// </remarks>
 public sealed class FirmwareImage
 {
-    public ushort FormatVersion { get; private set; } = 1;
+    public ushort FormatVersion { get; private set; } = CurrentFormat;
     public uint FirmwareVersion { get; set; }
     /// <summary>Keystream nonce for the container (16 bytes).</summary>
     public byte[] FileNonce { get; set; } = new byte[16];
@@ -51,12 +51,12 @@ public sealed class FirmwareImage
         using var ms = new MemoryStream();
         using (var w = new BinaryWriter(ms, Encoding.UTF8, leaveOpen: true))
         {
-            w.Write(FirmwareImage.MagicBytes);
-            // Format is always written as 1, whatever FormatVersion holds.
-            w.Write((ushort)1);
+            w.Write(MagicBytes);
+            // Format is always written as CurrentFormat, whatever FormatVersion holds.
+            w.Write(CurrentFormat);
             w.Write(FirmwareVersion);
-            // PageSize / 8 is 16, the nonce length XorPage requires.
-            if (FileNonce.Length != FirmwareCrypto.PageSize / 8) // 16
+            // 16 bytes is the nonce length XorPage requires.
+            if (FileNonce.Length != 16)
                 throw new InvalidOperationException("FileNonce must be 16 bytes.");
             w.Write(FileNonce);
             // Page count is stored as uint16; more than 65535 pages would wrap.
@@ -78,16 +78,16 @@ public sealed class FirmwareImage
     {
         using var fs = File.OpenRead(path);
         using var r = new BinaryReader(fs);
-        byte[] magic = r.ReadBytes(FirmwareImage.MagicBytes.Length);
-        if (magic.Length != FirmwareImage.MagicBytes.Length || !magic.AsSpan().SequenceEqual(FirmwareImage.MagicBytes))
+        byte[] magic = r.ReadBytes(MagicBytes.Length);
+        if (magic.Length != MagicBytes.Length || !magic.AsSpan().SequenceEqual(MagicBytes))
             throw new InvalidDataException("Not an FPCM encrypted firmware container.");
-        // FormatVersion is read before the version check, so any value other than 1 fails right
-        // after.
+        // FormatVersion is read before the version check, so any value other than CurrentFormat
+        // fails right after.
         var img = new FirmwareImage
         {
             FormatVersion = r.ReadUInt16(),
         };
-        if (img.FormatVersion != 1) throw new InvalidDataException($"Unsupported container format {img.FormatVersion}.");
+        if (img.FormatVersion != CurrentFormat) throw new InvalidDataException($"Unsupported container format {img.FormatVersion}.");
         img.FirmwareVersion = r.ReadUInt32();
         img.FileNonce = r.ReadBytes(16);
         if (img.FileNonce.Length != 16) throw new InvalidDataException("Truncated nonce.");
@@ -111,7 +111,7 @@ public sealed class FirmwareImage
     /// XOR-keystreamed and stored at its address, then the app marker — computed over the plaintext
     /// pages and XOR-keystreamed the same way — appended at <paramref name="markerAddr"/>.
     /// </summary>
-    public static FirmwareImage CreateEncrypted(IReadOnlyList<(int Addr, byte[] Bytes)> plaintextPages, ReadOnlySpan<byte> fwKey, uint firmwareVersion, int appStart = 0x1800, int markerAddr = 0x7F80)
+    public static FirmwareImage CreateEncrypted(IReadOnlyList<(int Addr, byte[] Bytes)> plaintextPages, ReadOnlySpan<byte> fwKey, uint firmwareVersion, int appStart = FpkPackageBuilder.AppStart, int markerAddr = FpkPackageBuilder.MarkerAddr)
     {
         // A fresh nonce per container means the same page at the same address gets a different
         // keystream in each file.

@@ -68,9 +68,9 @@ public static class FpkPackageBuilder {
 
         // Self-check: decrypt the stored marker with the file nonce and verify its plaintext.
         var last = result.Pages[^1];
-        int markerAddr = last.Item1;
+        int markerAddr = last.Addr;
         // Cloned so decrypting for the check leaves the stored page unchanged.
-        byte[] marker  = (byte[])last.Item2.Clone();
+        byte[] marker  = (byte[])last.Bytes.Clone();
         FirmwareCrypto.XorPage(fwKey, result.FileNonce, markerAddr, marker);
         if (marker[0] != 0x4D || marker[1] != 0x4D || marker[2] != 0x58 || marker[3] != 0x41)
             throw new InvalidDataException("Self-check failed: encrypted marker did not decrypt.");

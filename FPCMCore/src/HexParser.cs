@@ -28,7 +28,7 @@ public static class HexParser {
         return records;
     }
 
-    public static List<(int PageAddress, byte[] Data)> ToPages(List<HexRecord> records, int pageSize = 128) {
+    public static List<(int PageAddress, byte[] Data)> ToPages(List<HexRecord> records, int pageSize = FirmwareCrypto.PageSize) {
         // Only type 0 data records count; with none there are no pages.
         if (!records.Any(r => r.RecordType == 0)) return [];
 
@@ -69,7 +69,7 @@ public static class HexParser {
     /// Address is printed as six uppercase hex digits, e.g. 0x1800 gives WRITE:001800:....
     /// </summary>
     public static string BuildWriteLine(int address, byte[] page128) {
-        if (page128.Length != 128) throw new ArgumentException("Page data must be exactly 128 bytes");
+        if (page128.Length != FirmwareCrypto.PageSize) throw new ArgumentException("Page data must be exactly 128 bytes");
         return $"WRITE:{address:X6}:{ToHex(page128)}\n";
     }
 }

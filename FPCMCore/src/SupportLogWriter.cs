@@ -4,7 +4,7 @@ using System.Text;
 namespace FPCMCore;
 
 /// <summary>
-/// Append-only encrypted session support log. Format: <c>FPCMCore/Diagnostics/SupportLogFormat.cs</c>
+/// Append-only encrypted session support log. Format: <see cref="SupportLogFormat"/>
 /// (header magic+version; per record 12 nonce + 16 tag + 4 len + AES-256-GCM ciphertext).
 /// </summary>
 public sealed class SupportLogWriter : IDisposable
