@@ -30,7 +30,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 "WELRETEC", "FPCMConsole", "logs");
 Directory.CreateDirectory(LogDirectory);
 // no key passed: the writer uses its default
-SupportLogPath = Path.Combine(LogDirectory, $"support-{DateTime.Now:yyyyMMdd}{".mmxlog"}");
+SupportLogPath = Path.Combine(LogDirectory, $"support-{DateTime.Now:yyyyMMdd}{SupportLogFormat.FileExtension}");
 _writer = new SupportLogWriter(SupportLogPath);
 WriteEncrypted("INFO", $"FPCM Console session start {DateTime.Now:O}  machine={Environment.MachineName}  user={Environment.UserName}");
 }

@@ -8,7 +8,7 @@ public sealed class AppSettings
     public string? LastPort { get; set; }
     public bool ShowDetailedLog { get; set; } = true;
 
-    private static string PathFile =>
+    private static string FilePath =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "WELRETEC",
@@ -23,9 +23,9 @@ public sealed class AppSettings
     {
         try
         {
-            if (File.Exists(PathFile))
+            if (File.Exists(FilePath))
             {
-                var json = File.ReadAllText(PathFile);
+                var json = File.ReadAllText(FilePath);
                 return JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
             }
         }
@@ -43,8 +43,8 @@ public sealed class AppSettings
         {
             // Creates the folder on first save. Write errors are dropped, so a failed save goes
             // unreported.
-            Directory.CreateDirectory(Path.GetDirectoryName(PathFile)!);
-            File.WriteAllText(PathFile,
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            File.WriteAllText(FilePath,
                 JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch

@@ -711,7 +711,7 @@ public partial class TuningViewModel : ObservableObject
         var on = Math.Clamp(StageOnPct, StageOnMin, StageOnMax);
         var on3 = Math.Clamp(Stage3OnPct, StageOnMin, Stage3OnMax);
         // Off threshold must be at least 5 % DC below both boost thresholds.
-        var ceilOff = Math.Min(on, on3) - 5f;
+        var ceilOff = Math.Min(on, on3) - SettingsPreservation.StageHysteresisPct;
         if (ceilOff < StageOffMin) ceilOff = StageOffMin;
         var off = Math.Clamp(StageOffPct, StageOffMin, ceilOff);
         var p2min = Math.Clamp(StageP2MinPct, StageP2MinMin, StageP2MinMax);
@@ -1146,11 +1146,11 @@ public partial class TuningViewModel : ObservableObject
                 // Stage / pump count
                 var on = Math.Clamp(StageOnPct, StageOnMin, StageOnMax);
                 var on3 = Math.Clamp(Stage3OnPct, StageOnMin, Stage3OnMax);
-                var ceilOff = Math.Min(on, on3) - 5f;
+                var ceilOff = Math.Min(on, on3) - SettingsPreservation.StageHysteresisPct;
                 if (ceilOff < StageOffMin) ceilOff = StageOffMin;
                 var off = Math.Clamp(StageOffPct, StageOffMin, ceilOff);
-                var slotCfg = FpcmController.CalParams.EncodeStageEnable(StageEnable, StartOnePump);
-                if (!c.WriteCalScalar("STAGEEN", slotCfg))
+                var stageEnable = FpcmController.CalParams.EncodeStageEnable(StageEnable, StartOnePump);
+                if (!c.WriteCalScalar("STAGEEN", stageEnable))
                     return false;
                 if (!c.WriteCalScalar("STAGEON", on))
                     return false;

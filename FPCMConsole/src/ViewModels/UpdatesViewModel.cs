@@ -114,7 +114,7 @@ get
 var v = typeof(UpdatesViewModel).Assembly.GetName().Version;
 // A two-part assembly version reports Build as -1, which is clamped to 0. For example, 2.3 becomes
 // 2.3.0. Revision is dropped.
-return v == null ? (FirmwareVersionInfo?)null : new FirmwareVersionInfo(v.Major, v.Minor, System.Math.Max(0, v.Build));
+return v == null ? null : new FirmwareVersionInfo(v.Major, v.Minor, System.Math.Max(0, v.Build));
 }
 }
 
@@ -194,8 +194,8 @@ StatusDetail = "Select a local firmware package before programming.";
 return;
 }
 
-var uart = _main.Connection.Programmer;
-if (uart == null || !_main.Connection.IsOpen)
+var programmer = _main.Connection.Programmer;
+if (programmer == null || !_main.Connection.IsOpen)
 {
 _main.Log.Warn("Connect the module first.");
 StatusDetail = "Connect the module before programming.";

@@ -144,11 +144,11 @@ public partial class LogsView : UserControl
         // at 15 s.
         double tMin  = live ? tMax - 30.0 : t[0];
         bool prepend = live && t[0] > tMin + 0.000001;   // hold the edge value backwards
-        int prepend_n = prepend ? 1 : 0;
-        int count    = t.Length + prepend_n;
-        var gt = new double[count];
-        if (prepend) gt[0] = tMin;
-        for (int i = 0; i < t.Length; i++) gt[i + prepend_n] = t[i];
+        int prependCount = prepend ? 1 : 0;
+        int count    = t.Length + prependCount;
+        var times = new double[count];
+        if (prepend) times[0] = tMin;
+        for (int i = 0; i < t.Length; i++) times[i + prependCount] = t[i];
 
         foreach (var ch in _vm.Channels)
         {
@@ -159,11 +159,11 @@ public partial class LogsView : UserControl
             double f = sel(session.Samples[0]);
             if (prepend) raw[0] = f;
             for (int i = 0; i < session.Samples.Count; i++)
-                raw[i + prepend_n] = sel(session.Samples[i]);
+                raw[i + prependCount] = sel(session.Samples[i]);
 
-            var sp = plot.Add.ScatterLine(gt, raw);
-            var cc = ch.Definition.Color;
-            sp.Color = new ScottPlot.Color(cc.R, cc.G, cc.B);
+            var sp = plot.Add.ScatterLine(times, raw);
+            var color = ch.Definition.Color;
+            sp.Color = new ScottPlot.Color(color.R, color.G, color.B);
             sp.LineWidth = 1.8f;
             sp.LegendText = ch.DisplayName;
             sp.IsVisible = ch.IsVisible;
